@@ -55,7 +55,7 @@ namespace TelroLin
                             ErrorLog.AddLog("解压升级文件2：创建更新包解压缩目录成功，开始解压缩");
 
                             exep.StartInfo.FileName = tag[1] + @"\tools\rar.exe";
-                            exep.StartInfo.Arguments = string.Format("x -o+ \"{0}\" \"{1}\\\"", rarFilePath, updateBackupcopyPath);
+                            exep.StartInfo.Arguments = string.Format("x -o+ \"{0}\" \"{1}{2}\"", rarFilePath, updateBackupcopyPath, Path.DirectorySeparatorChar);
                             exep.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                             exep.Start();
                             // Extraction must finish before the version is read and files are
@@ -86,7 +86,7 @@ namespace TelroLin
 
                             
                             exep.StartInfo.FileName = tag[1] + @"\tools\rar.exe";
-                            exep.StartInfo.Arguments = string.Format("x -o+ \"{0}\" \"{1}\\\"", rarFilePath, tag[1]);
+                            exep.StartInfo.Arguments = string.Format("x -o+ \"{0}\" \"{1}{2}\"", rarFilePath, tag[1], Path.DirectorySeparatorChar);
                             exep.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                             exep.Start();
                             exep.WaitForExit();
