@@ -25,6 +25,8 @@ namespace TelroLin.Tests
 
         public string Marker => Path.Combine(Root, "marker");
 
+        public string Program => Path.Combine(Root, "start.sh");
+
         public string LogFile => Path.Combine(Root, "LR_Data", "err2.0.txt");
 
         public string RecordFile => Path.Combine(Root, "LR_Data", "updaterecord.cfg");
@@ -36,9 +38,8 @@ namespace TelroLin.Tests
             DataHome = Path.Combine(Root, "share");
             Directory.CreateDirectory(Path.Combine(Install, "tools"));
             File.Copy(Metadata("RarStub"), Path.Combine(Install, "tools", "rar.exe"));
-            string start = Path.Combine(Root, "start.sh");
-            File.WriteAllText(start, "#!/bin/sh\ntouch '" + Marker + "'\n");
-            File.SetUnixFileMode(start, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            File.WriteAllText(Program, "#!/bin/sh\ntouch '" + Marker + "'\n");
+            File.SetUnixFileMode(Program, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         }
 
         /// <summary>
@@ -55,7 +56,7 @@ namespace TelroLin.Tests
 
         public void Run()
         {
-            Run("lr|" + Install + "|" + Path.Combine(Root, "start.sh"));
+            Run("lr|" + Install + "|" + Program);
         }
 
         /// <summary>
@@ -123,7 +124,8 @@ namespace TelroLin.Tests
             writer.Write(flags);
             writer.Write((ushort)(7 + body.Length));
             writer.Write(body);
-            return BitConverter.GetBytes((ushort)Crc32(rest.ToArray())).Concat(rest.ToArray()).ToArray();
+            byte[] header = rest.ToArray();
+            return BitConverter.GetBytes((ushort)Crc32(header)).Concat(header).ToArray();
         }
 
         static uint Crc32(byte[] data)
