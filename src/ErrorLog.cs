@@ -77,14 +77,14 @@ namespace TelroLin
             finally
             {
          
-                // The lock is released before the stream is closed, so another writer can enter
-                // while this handle is still open.
-                m_lock.ReleaseWriterLock();
-
+                // The stream is closed before the lock is released, so the next writer never finds
+                // this handle still open.
                 if (fs != null)
                 {
                     fs.Close();
                 }
+
+                m_lock.ReleaseWriterLock();
 
             }
         }
