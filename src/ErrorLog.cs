@@ -44,9 +44,8 @@ namespace TelroLin
 
             FileStream fs = null;
      
-            // A timeout of -1 waits indefinitely; the lock only serialises writers within this
-            // process.
-            m_lock.AcquireWriterLock(-1);
+            // The lock is waited for indefinitely and only serialises writers within this process.
+            m_lock.AcquireWriterLock(Timeout.Infinite);
             try
             {
 
