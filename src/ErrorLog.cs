@@ -61,8 +61,7 @@ namespace TelroLin
                     fsCreate.Close();
                 }
 
-                Encoding encoding = Encoding.UTF8;
-                byte[] byteData = encoding.GetBytes(DateTime.Now.ToString() + ":" + message + "\r\n");
+                byte[] byteData = Encoding.UTF8.GetBytes(DateTime.Now.ToString() + ":" + message + "\r\n");
 
                 fs = File.OpenWrite(fullname);
                
