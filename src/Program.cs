@@ -62,7 +62,7 @@ namespace TelroLin
                             // copied; rar.exe's exit code is not checked.
                             exep.WaitForExit();
 
-                            var record = new UpdateRecord.Record()
+                            var record = new Record()
                             {
                                 update_time = DateTime.Now
                             };
@@ -70,7 +70,7 @@ namespace TelroLin
                             // archive or has no product version.
                             if (File.Exists(updateBackupcopyPath + "\\忠仕智能云客.exe"))
                             {
-                                var fv = System.Diagnostics.FileVersionInfo.GetVersionInfo(updateBackupcopyPath + "\\忠仕智能云客.exe");
+                                var fv = FileVersionInfo.GetVersionInfo(updateBackupcopyPath + "\\忠仕智能云客.exe");
                                 if (fv != null  && !String.IsNullOrWhiteSpace(fv.ProductVersion))
                                 {
                                     record.version = fv.ProductVersion;
