@@ -96,9 +96,9 @@ namespace TelroLin
                         File.Delete(rarFilePath);
                         ErrorLog.AddLog("解压升级文件3:" + rarFilePath);
                         Console.WriteLine("解压程序升级包成功");
-                        Process temp = new Process();
-                        temp.StartInfo.FileName = tag[2];
-                        temp.Start();
+                        Process program = new Process();
+                        program.StartInfo.FileName = tag[2];
+                        program.Start();
                         // This waits on the already-finished extractor again, not on the started
                         // program, so the updater exits without waiting for the client.
                         exep.WaitForExit();
@@ -181,10 +181,10 @@ namespace TelroLin
                         record.failed.Add(new FileRecord() {  time = DateTime.Now,name = f.Name, msg = ex.Message});
                     }
                 }
-                DirectoryInfo[] dictrotInfo = oldInfo.GetDirectories();
+                DirectoryInfo[] directoryInfos = oldInfo.GetDirectories();
                 // Files are copied before subfolders. A failure inside a subfolder is caught
                 // inside the recursive call, so this catch seldom runs.
-                foreach (DirectoryInfo d in dictrotInfo)
+                foreach (DirectoryInfo d in directoryInfos)
                 {
                     try
                     {
